@@ -13,6 +13,7 @@ namespace RTAgentDeep
     {
         private static void Main(string[] args)
         {
+            if (args.Length > 0) readyDir = args[0];
             DirectoryInfo readyDirInfo = new DirectoryInfo(readyDir);
 
             var olderFiles = readyDirInfo.GetFiles("*.txt").OrderBy(p => p.CreationTime).ToArray();
@@ -22,7 +23,7 @@ namespace RTAgentDeep
                 string[] lines = File.ReadAllLines(fi.FullName);
                 ProcessAgentData(lines);
 
-                File.Move(fi.FullName, fi.FullName.Replace(fi.Name, "processed\\"+fi.Name));
+                File.Move(fi.FullName, Path.Combine(fi.DirectoryName, "processed", fi.Name));
 
             }
 
@@ -435,7 +436,7 @@ namespace RTAgentDeep
 
                                     using (SqlConnection conn13 = new SqlConnection(connectionString))
                                     {
-                                        using (SqlCommand cmd13 = new SqlCommand("insert into eventlog ([event]) values('err: " + errr.Replace("'", "''") + "'"
+                                        using (SqlCommand cmd13 = new SqlCommand("insert into eventlog ([event]) values('err: " + errr.Replace("'", "''") + "')"
                                             , conn13))
                                         {
                                             conn13.Open();
@@ -484,7 +485,7 @@ namespace RTAgentDeep
                                     string errr = exx.Message + "\r\n" + sql + "\r\n" + exx.StackTrace;
                                     using (SqlConnection conn13 = new SqlConnection(connectionString))
                                     {
-                                        using (SqlCommand cmd13 = new SqlCommand("insert into eventlog ([event]) values('err: " + errr.Replace("'", "''") + "'"
+                                        using (SqlCommand cmd13 = new SqlCommand("insert into eventlog ([event]) values('err: " + errr.Replace("'", "''") + "')"
                                             , conn13))
                                         {
                                             conn13.Open();
