@@ -57,13 +57,14 @@ namespace RTAgentDeep
                             string[] parts = e.Split(new string[] { ": " }, StringSplitOptions.None);
                             if (parts.Length < 2) parts = e.Split(new string[] { ":\t" }, StringSplitOptions.None);
                             if (!single_props.ContainsKey(parts[0]) && parts.Length>1) 
-                                single_props.Add(parts[0], e.Replace(parts[0] + ": ", ""));
+                                single_props.Add(parts[0], e.Replace(parts[0] + ": ", "").Replace(parts[0] + ":\t", ""));
                         }
                         else
                         {
                             string[] parts = e.Split(new string[] { ": " }, StringSplitOptions.None);
                             if (parts.Length < 2) parts = e.Split(new string[] { ":\t" }, StringSplitOptions.None);
-                            agent_part_props.Add(parts[0], e.Replace(parts[0] + ": ", ""));
+                            if (!agent_part_props.ContainsKey(parts[0]))
+                                agent_part_props.Add(parts[0], e.Replace(parts[0] + ": ", "").Replace(parts[0] + ":\t", ""));
                         }
                     }
                 }

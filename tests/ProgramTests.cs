@@ -54,7 +54,7 @@ namespace RTAgentDeep.Tests
             ready.CreateSubdirectory("processed");
             File.WriteAllLines(Path.Combine(ready.FullName, "older.txt"), new string[] {
                 "Name: Jane  Doe",
-                "State: TX",
+                "State:\tTX",
                 "OfficeName: Lone Star Realty",
                 "ProfilePhones: [\"Mobile~(512) 555-0101\",\"Office~(512) 555-0199\"]",
                 "Languages: [<br/>  \"\"<br/>]",
@@ -65,11 +65,14 @@ namespace RTAgentDeep.Tests
                 "PropertyPrice: $350,000",
                 "PropertyStatus: \"for sale\"",
                 "City: Austin",
+                "Zip:\t78701",
                 "JsonData: {\"mls\": \"(MLS #: 12345)\"}",
                 "listing_id: 2",
                 "detailpageURL: /realestateandhomes-detail/1-Main-St",
                 "PropertyPrice: $345,000.50",
                 "PropertyStatus: \"sold\"",
+                "",
+                "",
                 "listing_id: 3",
                 "detailpageURL: /realestateandhomes-detail/2-Oak-Ln",
                 "PropertyPrice: Call for price",
@@ -117,6 +120,7 @@ namespace RTAgentDeep.Tests
             object first = jobs.Rows[0]["id"], third = jobs.Rows[2]["id"];
             Assert.Equal(new string[] { "Austin" }, Values(jav, first, 3));
             Assert.Equal(new string[] { "TX" }, Values(jav, first, 4));
+            Assert.Equal(new string[] { "78701" }, Values(jav, first, 5));
             Assert.Equal(new string[] { "12345" }, Values(jav, first, 82));
             Assert.Equal(new string[] { "(512) 555-0101" }, Values(jav, first, 24));
             Assert.Equal(new string[] { "Title: Broker\r\nSlogan: Your home first\r\n" }, Values(jav, first, 5210));
