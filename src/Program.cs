@@ -406,7 +406,6 @@ namespace RTAgentDeep
         public static DataTable GetDataTable(string sql)
         {
             int i = 10;
-            Exception exxx = new Exception("none");
             while (true)
             {
                 i--;
@@ -430,7 +429,6 @@ namespace RTAgentDeep
                             }
                             catch (Exception exx)
                             {
-                                exxx = exx;
                                 if (i == 0)
                                 {
                                     string errr = exx.Message + "\r\n" + sql + "\r\n" + exx.StackTrace;
@@ -450,9 +448,8 @@ namespace RTAgentDeep
                         }
                     }
                 }
-                catch (Exception exx)
+                catch (Exception)
                 {
-                    exxx = exx;
                 }
             }
 
@@ -461,7 +458,6 @@ namespace RTAgentDeep
         public static void ExecuteSQL(string sql)
         {
             int i = 10;
-            Exception exxx = new Exception("none");
             while (true)
             {
                 i--;
@@ -480,7 +476,6 @@ namespace RTAgentDeep
                             }
                             catch (Exception exx)
                             {
-                                exxx = exx;
                                 if (i == 0)
                                 {
                                     string errr = exx.Message + "\r\n" + sql + "\r\n" + exx.StackTrace;
@@ -502,9 +497,8 @@ namespace RTAgentDeep
 
                     }
                 }
-                catch (Exception exx)
+                catch (Exception)
                 {
-                    exxx = exx;
 
                 }
             }
