@@ -86,13 +86,13 @@ namespace RTAgentDeep
 
                 string match = "%" + first_name_last_name_match.Replace(" ", "%") + "%";
 
-                bool withex = true;
+                bool first_listing = true;
                 foreach (var d in agent_parts)
                 {
 
 
 
-                    bool awt_new = false;
+                    bool job_inserted = false;
 
                     int jobid = -19;
 
@@ -153,7 +153,7 @@ namespace RTAgentDeep
 
 
                         updateid = tdj.Rows[0][0].ToString();
-                        awt_new = true;
+                        job_inserted = true;
                     }
                     else
                     {
@@ -164,7 +164,7 @@ namespace RTAgentDeep
 
                         Console.WriteLine(DateTime.Now.Second + ": update $" + price + " - " + count + " - " + newstatus);
 
-                        awt_new = true;
+                        job_inserted = true;
 
                         updateid = tdj.Rows[0][0].ToString();
                     }
@@ -356,17 +356,17 @@ namespace RTAgentDeep
 
 
 
-                    if (awt_new)
+                    if (job_inserted)
                     {
                         ExecuteSQL("update entities set state=3,besturlid=" + updateid + " where id=" + entityid_forpublish);
                     }
 
 
-                    if (withex)
+                    if (first_listing)
                     {
                         System.Threading.Thread.Sleep(60000 * 10);
 
-                        withex = false;
+                        first_listing = false;
                     }
                 }
              
@@ -379,10 +379,10 @@ namespace RTAgentDeep
             if (value.Replace("\"", "").Replace("\\","").Replace("'","").Replace(" ", "") == "") return;
 
 
-            DataRow[] foundAuthors = tdc.Select("attributetypeid=" + attributetypeid);
+            DataRow[] foundValues = tdc.Select("attributetypeid=" + attributetypeid);
 
-            if (foundAuthors.Count() > 0)
-                ExecuteSQL("update jobsattributesvalues set value='" + value.Replace("'", "''") + "',datecreated=getdate() where id=" + foundAuthors[0]["id"]);
+            if (foundValues.Count() > 0)
+                ExecuteSQL("update jobsattributesvalues set value='" + value.Replace("'", "''") + "',datecreated=getdate() where id=" + foundValues[0]["id"]);
             else
                 ExecuteSQL("insert into jobsattributesvalues (attributetypeid,jobid,value) values(" + attributetypeid + "," + jobid + ",'" + value.Replace("'", "''") + "')");
 
@@ -433,13 +433,13 @@ namespace RTAgentDeep
                                 {
                                     string errr = exx.Message + "\r\n" + sql + "\r\n" + exx.StackTrace;
 
-                                    using (SqlConnection conn13 = new SqlConnection(connectionString))
+                                    using (SqlConnection logConn = new SqlConnection(connectionString))
                                     {
-                                        using (SqlCommand cmd13 = new SqlCommand("insert into eventlog ([event]) values('err: " + errr.Replace("'", "''") + "')"
-                                            , conn13))
+                                        using (SqlCommand logCmd = new SqlCommand("insert into eventlog ([event]) values('err: " + errr.Replace("'", "''") + "')"
+                                            , logConn))
                                         {
-                                            conn13.Open();
-                                            cmd13.ExecuteNonQuery();
+                                            logConn.Open();
+                                            logCmd.ExecuteNonQuery();
                                         }
                                     }
                                 }
@@ -479,13 +479,13 @@ namespace RTAgentDeep
                                 if (i == 0)
                                 {
                                     string errr = exx.Message + "\r\n" + sql + "\r\n" + exx.StackTrace;
-                                    using (SqlConnection conn13 = new SqlConnection(connectionString))
+                                    using (SqlConnection logConn = new SqlConnection(connectionString))
                                     {
-                                        using (SqlCommand cmd13 = new SqlCommand("insert into eventlog ([event]) values('err: " + errr.Replace("'", "''") + "')"
-                                            , conn13))
+                                        using (SqlCommand logCmd = new SqlCommand("insert into eventlog ([event]) values('err: " + errr.Replace("'", "''") + "')"
+                                            , logConn))
                                         {
-                                            conn13.Open();
-                                            cmd13.ExecuteNonQuery();
+                                            logConn.Open();
+                                            logCmd.ExecuteNonQuery();
                                         }
                                     }
                                 }
