@@ -250,12 +250,10 @@ namespace RTAgentDeep
 
                         AddJEV(td, (int)attributesValues.advertiser_photo, d, "PhotoUrl", updateid);
 
-                        string forsale = newstatus;
-
                         d.Add("agent_part", "Represented Seller");
                         AddJEV(td, (int)attributesValues.agent_part, d, "agent_part", updateid);
 
-                       d.Add("status", forsale); ;
+                        d.Add("status", newstatus);
                         AddJEV(td, (int)attributesValues.status, d, "status", updateid);
 
                         AddJEV(td, (int)attributesValues.dateposted, d, "RecentActivityDate", updateid);
